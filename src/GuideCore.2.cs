@@ -189,23 +189,6 @@ namespace LanveTix
             catch { /* a format we cannot read; keep our own pacing */ }
             throw new HttpStatusFailure(code, wait);
         }
-        // Cancellation must stay responsive even when a connection stops
-        // sending without either closing or failing. Reads are therefore bounded
-        // and observable; the user's Cancel button remains immediate.
-        private async Task<int> ReadWithStallGuard(Stream stream, byte[] buffer, int count, CancellationToken token)
-        {
-            Task<int> read = stream.ReadAsync(buffer, 0, count);
-            Task stalled = Task.Delay(StallTimeoutMilliseconds, token);
-            Task winner = await Task.WhenAny(read, stalled);
-            if (winner == stalled)
-            {
-                // The delay also completes when the token is cancelled, so cancellation is checked
-                // before reporting a stall.
-                token.ThrowIfCancellationRequested();
-                throw new TimeoutException("下載連線長時間沒有資料。");
-            }
-            token.ThrowIfCancellationRequested(); return await read;
-        }
         // Exponential pacing, clamped, honoring a server's Retry-After.
         private TimeSpan Backoff(int failures, Exception ex)
         {
@@ -238,62 +221,6 @@ namespace LanveTix
             catch { return null; }
         }
         private static void DeleteQuietly(string path) { try { if (File.Exists(path)) File.Delete(path); } catch { } }
-        // Each artifact is verified before it can become installer input. If the
-        // complete file is already cached, it is used without any network I/O.
-        public async Task<string> DownloadAsync(Artifact artifact, CancellationToken token)
-        {
-            string dir = Path.Combine(cacheRoot, "data"); RejectLinks(dir); Directory.CreateDirectory(dir);
-            // The file name carries the first 12 characters of the expected hash, so artifacts
-            // with the same name but different content never share a cache file.
-            string target = Path.Combine(dir, artifact.sha256.Substring(0, 12) + "-" + artifact.name);
-            if (File.Exists(target) && new FileInfo(target).Length == artifact.bytes)
-            {
-                Say("校驗已下載檔案：" + artifact.name, 5);
-                if (Matches(target, artifact.bytes, artifact.sha256)) return target;
-                File.Delete(target); // corrupt complete file; retain the diagnostic journal
-                Say("已刪除校驗失敗的暫存檔，重新下載。", 5);
-            }
-            // The incomplete download and its journal live together outside the
-            // final name. The original full sha256 ensures a cached name cannot
-            // masquerade as an unverified installer input.
-            string part = target + ".part", meta = target + ".part.json";
-            var state = ReadState(meta, artifact); bool freshStart = state == null;
-            // A rejected journal means no partial file can be trusted.
-            if (freshStart) { DeleteQuietly(part); state = new PartialDownload { url = artifact.url, sha256 = artifact.sha256, bytes = artifact.bytes }; } // a new generation: no partial of the old one
-            Log("開始下載 " + artifact.name + "（" + Mb(artifact.bytes) + " MB）來源 " + ShortUrl(artifact.url));
-            var budget = new FailureBudget();
-            while (true)
-            {
-                // The journal is saved before every attempt, so a crash still leaves a record that
-                // matches this artifact.
-                token.ThrowIfCancellationRequested(); SaveJson(meta, state);
-                try
-                {
-                    // A small artifact cannot amortize multiple connections; it
-                    // also remains robust when the host refuses a weak validator.
-                    bool segmented = artifact.bytes >= SegmentedDownloadMinimumBytes &&
-                        await SegmentedDownloadAsync(artifact, part, meta, state, budget, token);
-                    if (!segmented) await SingleDownloadAsync(artifact, part, meta, state, budget, token);
-                    token.ThrowIfCancellationRequested();
-                    if (!Matches(part, artifact.bytes, artifact.sha256)) throw new InvalidDataException("下載檔校驗失敗。");
-                    // The final name is taken only after verification. The journal is dropped
-                    // afterwards.
-                    File.Move(part, target); DeleteQuietly(meta);
-                    budget.Record(null); Log("下載完成 " + artifact.name); Say("下載並校驗完成：" + artifact.name, 100); return target;
-                }
-                catch (OperationCanceledException ex) { budget.Record(ex); if (budget.StalledOut) throw Fail(budget, artifact, ex); throw; }
-                catch (Exception ex) when (IsRetryable(ex))
-                {
-                    // The segmented path may have rewritten the journal on disk, so the next
-                    // attempt resumes from the saved copy. The in-memory state is used only when
-                    // that copy is rejected.
-                    budget.Record(ex); state = ReadState(meta, artifact) ?? state;
-                    if (budget.ShouldRetry) { await Task.Delay(Backoff(budget.Failures, ex), token); continue; }
-                    throw Fail(budget, artifact, ex);
-                }
-                catch (Exception ex) { budget.Record(ex); throw Fail(budget, artifact, ex); }
-            }
-        }
         private DownloadFailedException Fail(FailureBudget budget, Artifact artifact, Exception ex)
         {
             // When no exception is passed, the budget's last recorded one is reported.
@@ -327,76 +254,6 @@ namespace LanveTix
                 "已下載的部分會保留，網路穩定後再按一次，就會從中斷的地方繼續。" + footer,
                 code, support, cause);
         }
-        private async Task SingleDownloadAsync(Artifact artifact, string part, string meta, PartialDownload state, FailureBudget budget, CancellationToken token)
-        {
-            long existing = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (existing > artifact.bytes) { DeleteQuietly(part); existing = 0; }
-            // Resuming needs the part file to be exactly as long as the journal says was received,
-            // and a validator to send as If-Range. Any mismatch restarts from byte zero.
-            bool resume = state.bytes == artifact.bytes && existing == state.received && !string.IsNullOrWhiteSpace(state.etag);
-            if (!resume) { DeleteQuietly(part); state.received = 0; existing = 0; state.mode = "single"; }
-            Log("單一連線下載" + (resume ? "，從 " + Mb(existing) + " MB 續傳" : ""));
-            var request = new HttpRequestMessage(HttpMethod.Get, artifact.url);
-            if (resume) { request.Headers.Range = new RangeHeaderValue(existing, null); request.Headers.IfRange = new RangeConditionHeaderValue(new EntityTagHeaderValue(state.etag, false)); }
-            using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
-            {
-                CheckStatus(response);
-                if (response.Content.Headers.Expires.HasValue && response.Content.Headers.Expires.Value <= DateTimeOffset.UtcNow)
-                    throw new InvalidDataException("下載材料已過期，請重新取得新網址。");
-                // Under If-Range, any answer other than 206 means the server sent the whole
-                // entity, so the partial bytes are discarded and the body is written from the
-                // start.
-                if (resume && response.StatusCode != HttpStatusCode.PartialContent) { DeleteQuietly(part); existing = 0; resume = false; state.received = 0; budget.MadeProgress(); }
-                string etag = response.Headers.ETag == null ? state.etag : response.Headers.ETag.ToString();
-                // A changed validator means the partial bytes belong to another generation. The
-                // journal's etag is cleared so the next attempt starts fresh.
-                if (resume && !Same(etag, state.etag)) { response.Dispose(); DeleteQuietly(part); state.received = 0; state.etag = null; throw new InvalidDataException("雲端檔案在續傳期間已變更。"); }
-                state.etag = etag; SaveJson(meta, state);
-                long total = artifact.bytes;
-                long expected = resume ? total - existing : total;
-                using (var source = await response.Content.ReadAsStreamAsync())
-                using (var target = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None))
-                {
-                    var buffer = new byte[131072]; long received = existing; var meter = new ProgressMeter();
-                    while (true)
-                    {
-                        int n = await ReadWithStallGuard(source, buffer, buffer.Length, token);
-                        if (n == 0) break; token.ThrowIfCancellationRequested();
-                        await target.WriteAsync(buffer, 0, n, token); received += n; state.received = received;
-                        budget.MadeProgress();
-                        meter.Update(received, total);
-                        // Download progress spans 5 to 90 percent. Half of the file received gives
-                        // 5 + 42 = 47.
-                        Say("下載 " + artifact.name + "：" + Mb(received) + " / " + Mb(total) + " MB，" + meter.SpeedText(), (int)(5 + 85 * received / total));
-                    }
-                    target.Flush(true);
-                    if (target.Length != total) throw new InvalidDataException("下載檔大小不正確。");
-                }
-                if (!Matches(part, artifact.bytes, artifact.sha256)) throw new InvalidDataException("下載檔校驗失敗。");
-            }
-        }
-
-        private async Task<HttpResponseMessage> SendRangeAsync(string url, long from, long to, string etag, CancellationToken token)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Range = new RangeHeaderValue(from, to);
-            if (!string.IsNullOrWhiteSpace(etag))
-            {
-                // A strong ETag selects exact entity revisions; an HTTP-date
-                // selects its exact representation generation.
-                string tag = etag.Trim();
-                // Only a single quoted strong tag qualifies, so "W/" weak tags, lists and "*"
-                // fail. Anything else must parse as an HTTP date, or segmented download is
-                // refused.
-                bool entityTag = tag.Length >= 2 && tag[0] == '"' && tag[tag.Length - 1] == '"' &&
-                                 tag.IndexOf('"', 1) == tag.Length - 1 && tag.IndexOf('*') < 0 && tag.IndexOf(',') < 0;
-                DateTimeOffset date = default(DateTimeOffset); bool lastModifiedTag = entityTag ? false : DateTimeOffset.TryParse(tag, out date);
-                if (!entityTag && !lastModifiedTag) throw new InvalidDataException("分段下載需要主機強驗證碼。");
-                request.Headers.IfRange = lastModifiedTag ? new RangeConditionHeaderValue(date) : new RangeConditionHeaderValue(new EntityTagHeaderValue(tag, false));
-            }
-            return await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
-        }
-
         private void SaveJson(string path, object value)
         {
             RejectLinks(path);

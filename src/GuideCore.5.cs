@@ -13,7 +13,7 @@ namespace LanveTix
 {
     public sealed partial class GuideCore : IDisposable
     {
-        async Task<string> Down(Artifact artifact, CancellationToken token)
+        public async Task<string> DownloadAsync(Artifact artifact, CancellationToken token)
         {
             // The cache folder is keyed by the expected hash, so different releases never share
             // partial files.

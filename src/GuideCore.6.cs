@@ -11,7 +11,7 @@ namespace LanveTix
 {
   public sealed partial class GuideCore : IDisposable
   {
-    async Task<bool> DownloadSegmentedAsync(Artifact artifact, string part, string meta, PartialDownload state, FailureBudget budget, CancellationToken token)
+    async Task<bool> SegmentedDownloadAsync(Artifact artifact, string part, string meta, PartialDownload state, FailureBudget budget, CancellationToken token)
     {
       var job = new SegmentJob { artifact = artifact, part = part, meta = meta };
       // Resume only from the chunked format: the file must already be at full size and the map

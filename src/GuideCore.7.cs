@@ -119,5 +119,19 @@ namespace LanveTix
                 return Install(root, LrpathFolder, value.lrpath.files, value.lrpath.files.ToDictionary(f => f.path, f => SafePath(directory, f.path), StringComparer.OrdinalIgnoreCase), token);
             }, token).ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// Checks the folder as InstallLauncherAsync does before anything is downloaded, then
+        /// returns the folder that the verified archive was extracted to. name only labels the
+        /// part in messages.
+        /// </summary>
+        private async Task<string> DownloadAndExtractAsync(ArchiveArtifact artifact, string name, string root, CancellationToken token)
+        {
+            Need(artifact != null, "官網尚未提供 " + name + " 下載。");
+            AssertFolderIdle(NormalizeRoot(root));
+            RequireCurrent(await InspectAsync(root, token).ConfigureAwait(false), true);
+            string file = await DownloadAsync(artifact, token).ConfigureAwait(false);
+            return await ExtractArchiveAsync(artifact, file, token).ConfigureAwait(false);
+        }
     }
 }

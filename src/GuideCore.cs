@@ -111,17 +111,6 @@ public sealed partial class GuideCore : IDisposable {
  /// instead of a partial range. Callers must check which one came back.
  /// </summary>
  async Task<HttpResponseMessage> SendAsync(string url,long offset,string etag,CancellationToken token){HttpRequestMessage req=new HttpRequestMessage(HttpMethod.Get,url);if(offset>0)req.Headers.Range=new RangeHeaderValue(offset,null);if(!String.IsNullOrWhiteSpace(etag))req.Headers.TryAddWithoutValidation("If-Range",etag);return await http.SendAsync(req,HttpCompletionOption.ResponseHeadersRead,token);}
- async Task<int> ReadAsync(Stream stream,byte[] buffer,CancellationToken token){return await stream.ReadAsync(buffer,0,buffer.Length,token);}
- /// <summary>
- /// Makes three attempts in all, waiting 1000 then 2000 ms, capped at 5000. On cancellation or
- /// exhaustion, the last error is thrown.
- /// </summary>
- public async Task<ReleaseCatalog> LoadCatalogAsync(CancellationToken token){Exception error=null;for(int i=0;;i++){try{return await LoadCatalogOnceAsync(token);}catch(Exception ex){error=ex;}if(token.IsCancellationRequested||i>=2)break;await Task.Delay(Math.Min(5000,RetryDelayMilliseconds*(i+1)),token);}throw error;}
- /// <summary>
- /// The header check refuses a large body early. The length is checked again after reading, because
- /// Content-Length may be absent. The result is not validated here.
- /// </summary>
- async Task<ReleaseCatalog> LoadCatalogOnceAsync(CancellationToken token){using(HttpResponseMessage response=await SendAsync(releaseUrl,0,null,token)){Need(response.StatusCode==HttpStatusCode.OK,"官網版本資料暫時不可用。");if(response.Content.Headers.ContentLength.HasValue && response.Content.Headers.ContentLength.Value>MaxCatalogBytes)throw new InvalidDataException("官網版本資料過大。");var bytes=await response.Content.ReadAsByteArrayAsync();if(bytes.Length>MaxCatalogBytes)throw new InvalidDataException("官網版本資料過大。");return json.Deserialize<ReleaseCatalog>(Encoding.UTF8.GetString(bytes));}}
  /// <summary>
  /// Validates again on every use, since Catalog exposes the object for changes.
  /// </summary>

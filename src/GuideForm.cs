@@ -38,7 +38,7 @@ namespace LanveTix
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "DormeRix", "PlayerGuide");
             settingsFile = System.IO.Path.Combine(dataFolder, "last-folder.txt");
-            core = new GuideCore("https://game-site.example/client-release.json",
+            core = new GuideCore("https://game-portal.example/client-release.json",
                 System.IO.Path.Combine(dataFolder, "cache"));
             core.AssertFolderIdle = VersionUpgrade.LauncherProcessGuard.AssertNoBlockers;
             // Progress may be reported from worker threads, so the update is marshalled with
@@ -392,7 +392,7 @@ namespace LanveTix
             // Checked before the download and again after it, because a game or launcher may be
             // started while the patch downloads.
             await EnsureIdle();
-            PreparedPatch prepared = await core.PreparePatchAsync(folder.Text, cancellation.Token);
+            PreparedPatch prepared = await core.ApplyPatchAsync(folder.Text, cancellation.Token);
             // Covers a prepare call that returns normally after a stop was requested, so the patch
             // dialog is not shown.
             cancellation.Token.ThrowIfCancellationRequested();
@@ -449,7 +449,7 @@ namespace LanveTix
                 await EnsureLauncherIdle();
                 if (!inspection.executableMatches) {
                     step2.Set(StepState.Working, "正在下載官方主程式 V" + Current + "，完成後放進遊戲資料夾", "處理中");
-                    await core.UpdateExecutableAsync(folder.Text, cancellation.Token);
+                    await core.RepairExecutableAsync(folder.Text, cancellation.Token);
                     step2.Set(StepState.Done, "V" + Current + "，官方檔案", "完成");
                 }
                 if (!inspection.launcherMatches) {
