@@ -249,8 +249,8 @@ public sealed partial class GuideCore : IDisposable {
     // 改檔案前一律先確認遊戲與登入器都已關閉。任何處理程序的影像路徑落在指定資料夾內，
     // 或讀不到路徑但名稱是遊戲或登入器，就中止。
     public static void DefaultAssertFolderIdle(string selectedRoot) {
-        // The trailing backslash stops a sibling folder such as Game2 from matching the root Game.
-        var root=NormalizeRoot(selectedRoot)+"\\";
+        // The trailing separator stops a sibling folder such as Game2 from matching the root Game.
+        var root=NormalizeRoot(selectedRoot)+Path.DirectorySeparatorChar;
         int self=Process.GetCurrentProcess().Id;
         foreach(var process in Process.GetProcesses()) using(process) {
             try {

@@ -35,11 +35,11 @@ namespace VersionUpgrade
         public static string NormalizeRoot(string root)
         {
             if (string.IsNullOrWhiteSpace(root)) throw new IOException("請先選擇遊戲資料夾。");
-            string full = Path.GetFullPath(root).TrimEnd('\\');
+            string full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
             // Rejects UNC paths, a bare drive root and missing folders. For example, "C:\" trims
-            // to "C:", which equals its trimmed root. The returned root has no trailing backslash,
+            // to "C:", which equals its trimmed root. The returned root has no trailing separator,
             // and WithinRoot relies on that.
-            if (full.StartsWith("\\\\") || full == Path.GetPathRoot(full).TrimEnd('\\') || !Directory.Exists(full))
+            if (full.StartsWith("\\\\") || full == Path.GetPathRoot(full).TrimEnd(Path.DirectorySeparatorChar) || !Directory.Exists(full))
                 throw new IOException("請選擇本機實際遊戲資料夾。");
             RejectLinks(full);
             return full;
@@ -63,9 +63,9 @@ namespace VersionUpgrade
         static bool WithinRoot(string root, string path)
         {
             if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) return false;
-            // The added backslash stops a sibling folder such as "D:\Game2" from matching root
+            // The added separator stops a sibling folder such as "D:\Game2" from matching root
             // "D:\Game". A file directly named by root itself never matches.
-            try { return Path.GetFullPath(path).StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase); }
+            try { return Path.GetFullPath(path).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
             catch (ArgumentException) { return false; }
             catch (NotSupportedException) { return false; }
         }
