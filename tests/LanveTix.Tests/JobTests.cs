@@ -116,6 +116,8 @@ public class JobTests
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(result.backupDirectory, name)));
             }
 
+            // With the download cache gone, any download would reach the server.
+            Directory.Delete(Path.Combine(release.Dir, "cache", core.Catalog.launcher_v2.sha256), true);
             int requests = release.Server.Requests.Count;
             InstallResult again = await core.InstallLauncherAsync(game, None);
             Assert.Equal(0, again.installed);
