@@ -17,9 +17,10 @@ gcc -shared -fPIC -O2 -o "$out/libwin32stub.so" "$here/win32.c" -ldl
 [ -f "$out/UpgradePatch.exe" ] || mcs -nologo -out:"$out/UpgradePatch.exe" "$here/patcher/Patcher.cs"
 python3 "$here/make-release.py" "$out" "$out/貓貓TMS登入器.exe" "$out/UpgradePatch.exe"
 
-# A CA of our own signs the certificate for the three release hosts; Mono is told to trust it.
+# A CA of our own signs the certificate for the three release hosts; Mono is told to trust it. Its
+# name is new each time, so Mono adds it beside any CA an earlier checkout made.
 if [ ! -f "$out/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=LanveTix stand-in CA" -keyout "$out/ca.key" -out "$out/ca.pem" 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=LanveTix stand-in CA $(date +%s%N)" -keyout "$out/ca.key" -out "$out/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=game-portal.example" -keyout "$out/server.key" -out "$out/server.csr" 2>/dev/null
   printf 'subjectAltName=DNS:game-portal.example,DNS:download.game-portal.example,DNS:launcher.game-portal.example\n' > "$out/san.ext"
   openssl x509 -req -in "$out/server.csr" -CA "$out/ca.pem" -CAkey "$out/ca.key" -CAcreateserial -days 3650 -extfile "$out/san.ext" -out "$out/server.pem" 2>/dev/null
