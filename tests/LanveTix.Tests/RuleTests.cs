@@ -36,6 +36,29 @@ public class RuleTests
         }
     }
 
+    sealed class SilentStream : MemoryStream
+    {
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token) { return new TaskCompletionSource<int>().Task; }
+    }
+
+    [Fact]
+    public async Task AConnectionThatStopsSendingIsDroppedAndRetried()
+    {
+        using (var release = new TestRelease())
+        using (var core = await release.LoadedCore())
+        {
+            core.StallSeconds = 1;
+            int calls = 0;
+            release.Server.Override = request => ++calls > 1 ? null : new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StreamContent(new SilentStream()) { Headers = { ContentLength = core.Catalog.executable.bytes } }
+            };
+            string path = await core.DownloadAsync(core.Catalog.executable, None);
+            Assert.Equal(release.Executable, File.ReadAllBytes(path));
+            Assert.Equal(2, calls);
+        }
+    }
+
     [Fact]
     public async Task AResumeAnsweredWithTheWrongRangeIsClearedAndReported()
     {
