@@ -61,7 +61,7 @@ namespace LanveTix
                 // EnsureSuccessStatusCode accepts any 2xx; only a full 200 is accepted here.
                 Need(response.StatusCode == System.Net.HttpStatusCode.OK, "官網版本回應不完整。");
                 if (response.Content.Headers.ContentLength.HasValue)
-                    Need(response.Content.Headers.ContentLength.Value <= 2L * 1024 * 1024, "版本資料過大。");
+                    Need(response.Content.Headers.ContentLength.Value <= MaxCatalogBytes, "版本資料過大。");
                 using (Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -71,7 +71,7 @@ namespace LanveTix
                     {
                         // Checked per chunk because Content-Length may be missing or wrong. The
                         // cap is 2,097,152 bytes.
-                        Need(ms.Length + n <= 2L * 1024 * 1024, "版本資料過大。");
+                        Need(ms.Length + n <= MaxCatalogBytes, "版本資料過大。");
                         ms.Write(buffer, 0, n);
                     }
                     // Strict UTF-8 throws on invalid bytes. GetString keeps a leading BOM, so it

@@ -19,10 +19,10 @@ public sealed partial class GuideCore : IDisposable {
  readonly HttpClient http;
  readonly bool ownsHttp;
  /// <summary>
- /// MaxJsonLength is 2&lt;&lt;20 = 2,097,152 characters, matching MaxCatalogBytes, and
+ /// MaxJsonLength is MaxCatalogBytes (2,097,152 characters), and
  /// RecursionLimit bounds nesting depth in the catalogue.
  /// </summary>
- readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=2<<20,RecursionLimit=64};
+ readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=MaxCatalogBytes,RecursionLimit=64};
  ReleaseCatalog catalog;
  public ReleaseCatalog Catalog{get{return catalog;}}
  public Action<string,int> Progress=delegate{};
@@ -36,7 +36,7 @@ public sealed partial class GuideCore : IDisposable {
  /// catalogue. WorkPrefix is reserved, so no catalogue path may start with it.
  /// </summary>
  const long MaxArtifactBytes=8L<<30; const int MaxCatalogBytes=2<<20; const string WorkPrefix=".lanvetix-";
- public GuideCore(string releaseUrl,string cacheRoot):this(releaseUrl,cacheRoot,(HttpClient)null){}
+ public GuideCore(string releaseUrl,string cacheRoot):this(releaseUrl,cacheRoot,null){}
  /// <summary>
  /// A client passed in here is never disposed by this class, because ownsHttp stays false.
  /// </summary>
