@@ -519,8 +519,7 @@ namespace LanveTix
             // "我已關閉，重新檢查" throws OperationCanceledException, which Perform reports as a stop.
             while (true) {
                 cancellation.Token.ThrowIfCancellationRequested();
-                Func<List<LauncherProcessSnapshot>> scan = ScanLauncherProcesses;
-                List<LauncherProcessSnapshot> blockers = await Task.Run<List<LauncherProcessSnapshot>>(scan);
+                List<LauncherProcessSnapshot> blockers = await Task.Run(() => ScanLauncherProcesses());
                 if (blockers.Count == 0) {
                     return;
                 }
@@ -615,8 +614,7 @@ namespace LanveTix
             // 遊戲或登入器已開啟時不繼續安裝/修復，但保留取消走同一條路徑。
             while (true) {
                 cancellation.Token.ThrowIfCancellationRequested();
-                Func<List<LauncherProcessSnapshot>> scan = ScanFolderProcesses;
-                List<LauncherProcessSnapshot> blockers = await Task.Run<List<LauncherProcessSnapshot>>(scan);
+                List<LauncherProcessSnapshot> blockers = await Task.Run(() => ScanFolderProcesses());
                 if (blockers.Count == 0) { return; }
                 StringBuilder text = new StringBuilder("請先關閉遊戲與登入器，再繼續更新。\r\n\r\n");
                 bool canOfferClose = false;
@@ -645,8 +643,7 @@ namespace LanveTix
                     if (!process.CanClose) {
                         continue;
                     }
-                    Func<LauncherCloseResult> delayed = () => LauncherProcessGuard.CloseConfirmed(folder.Text, process, false, cancellation.Token);
-                    LauncherCloseResult result = await Task.Run<LauncherCloseResult>(delayed);
+                    LauncherCloseResult result = await Task.Run(() => LauncherProcessGuard.CloseConfirmed(folder.Text, process, false, cancellation.Token));
                     if (result == LauncherCloseResult.NeedsForceConsent) {
                         using (GuideNotice force = new GuideNotice(
                             "登入器仍未退出",
@@ -654,8 +651,7 @@ namespace LanveTix
                             "返回自行關閉", "強制關閉這一個", null, NoticeKind.Warning)) {
                             force.ShowDialog(this);
                             if (force.Choice == 2) {
-                                Func<LauncherCloseResult> forced = () => LauncherProcessGuard.CloseConfirmed(folder.Text, process, true, cancellation.Token);
-                                await Task.Run<LauncherCloseResult>(forced);
+                                await Task.Run(() => LauncherProcessGuard.CloseConfirmed(folder.Text, process, true, cancellation.Token));
                             }
                         }
                     }
