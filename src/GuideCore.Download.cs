@@ -28,11 +28,11 @@ namespace LanveTix
                 if (File.Exists(path)) File.Delete(path);
                 // Format 2 state comes from a segmented download; a single connection never
                 // resumes from it.
-                PartialDownload resume = ReadState(meta, artifact); bool legacy = resume != null && resume.format == 2;
+                PartialDownload resume = ReadState(meta, artifact); bool segmented = resume != null && resume.format == 2;
                 // A full-length part left by a single-connection run is verified and promoted
                 // without any network request.
-                if (!legacy && File.Exists(part) && new FileInfo(part).Length == artifact.bytes && Matches(part, artifact.bytes, artifact.sha256)) { File.Move(part, path); DeleteQuietly(meta); Say("已完成上次下載內容的校驗。", 100); return path; }
-                Log("開始下載 " + ShortUrl(artifact.url) + " 大小 " + artifact.bytes + " 既有進度 " + (legacy ? "分段" : resume != null ? "單線 " + (File.Exists(part) ? new FileInfo(part).Length : 0L) : "無"));
+                if (!segmented && File.Exists(part) && new FileInfo(part).Length == artifact.bytes && Matches(part, artifact.bytes, artifact.sha256)) { File.Move(part, path); DeleteQuietly(meta); Say("已完成上次下載內容的校驗。", 100); return path; }
+                Log("開始下載 " + ShortUrl(artifact.url) + " 大小 " + artifact.bytes + " 既有進度 " + (segmented ? "分段" : resume != null ? "單線 " + (File.Exists(part) ? new FileInfo(part).Length : 0L) : "無"));
                 FailureBudget budget = new FailureBudget(this);
                 try
                 {
@@ -42,7 +42,7 @@ namespace LanveTix
                         bool supported = await SegmentedDownloadAsync(artifact, part, meta, resume, budget, token).ConfigureAwait(false);
                         if (!supported) { Log("伺服器不支援分段，改用單一連線"); DeleteQuietly(part); DeleteQuietly(meta); resume = null; parallel = false; }
                     }
-                    if (!parallel) await SingleDownloadAsync(artifact, part, meta, legacy ? null : resume, budget, token).ConfigureAwait(false);
+                    if (!parallel) await SingleDownloadAsync(artifact, part, meta, segmented ? null : resume, budget, token).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) { if (token.IsCancellationRequested) { Log("使用者停止下載，保留續傳資料"); throw; } throw Fail(budget, artifact, null); }
                 catch (DownloadFailedException) { throw; }
@@ -91,12 +91,7 @@ namespace LanveTix
                         // earlier tag.
                         string etag = tag != null && !tag.IsWeak ? tag.ToString() : null;
                         if (etag == null && response.StatusCode == System.Net.HttpStatusCode.PartialContent && canResume) etag = state.etag;
-                        PartialDownload next = new PartialDownload();
-                        next.url = artifact.url;
-                        next.sha256 = artifact.sha256;
-                        next.bytes = artifact.bytes;
-                        next.etag = etag;
-                        state = next;
+                        state = new PartialDownload { url = artifact.url, sha256 = artifact.sha256, bytes = artifact.bytes, etag = etag };
                         // State is saved before the body is read, so a drop mid-transfer leaves a
                         // resumable part.
                         SaveJson(meta, state);
